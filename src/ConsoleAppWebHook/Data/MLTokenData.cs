@@ -1,0 +1,93 @@
+/*
+ * Supplies a seller's marketplace access token and refreshes it through the OAuth token endpoint
+ * when the stored one is six hours old or more. GetMLToken reads the stored token through Datos,
+ * GetToken performs the refresh_token grant, and SetAppsettings writes a token and the current
+ * time back through UpdDatosToken.
+ */
+using System.Text.Json;
+using ConsoleAppWebHook.Models;
+using RestSharp;
+
+namespace ConsoleAppWebHook.Data
+{
+    public class MLTokenData
+    {
+        public MLTokenData()
+        {
+        }
+
+        /// <summary>
+        /// Compares the current local time with the stored TokenTime. For example, a token stored
+        /// at 08:00 is returned unchanged at 13:59 and refreshed at 14:00. On refresh, only
+        /// AccessToken is replaced: RefreshToken and TokenTime keep their stored values, and
+        /// nothing is written back here.
+        /// </summary>
+        public Token GetMLToken(string _conexionSQL, string seller)
+        {
+            Datos Datos = new Datos();
+            Token tokenInfo = Datos.GetDatosToken(_conexionSQL, seller);
+            MlToken mlToken = null;
+            string token = tokenInfo.AccessToken;
+            DateTime tokentime = tokenInfo.TokenTime;
+            // Sending TokenTime through ToString and Parse drops fractional seconds, which can
+            // move the six-hour boundary by less than a second.
+            TimeSpan dateDif = DateTime.Now - DateTime.Parse(tokenInfo.TokenTime.ToString());
+            if (dateDif.TotalHours >= 6)
+            {
+                string grant_type = "refresh_token";
+                string client_id = "YOUR_CLIENT_ID";
+                string client_secret = "YOUR_CLIENT_SECRET";
+                string refresh_token = tokenInfo.RefreshToken;
+
+                mlToken = new MLTokenData().GetToken(grant_type, client_id, client_secret, refresh_token);
+                tokenInfo.AccessToken = mlToken.access_token;
+            }
+
+            return tokenInfo;
+
+        }
+
+        /// <summary>
+        /// Stamps the token with the current local time, so GetMLToken's six-hour countdown
+        /// restarts from this call. It returns true whatever the database outcome.
+        /// </summary>
+        public Boolean SetAppsettings(string _conexionSQL, string token, string refresh_token, string cuenta)
+        {
+            Datos Datos = new Datos();
+            Datos.UpdDatosToken(_conexionSQL, cuenta, DateTime.Now.ToString(), token);
+            return true;
+        }
+
+        /// <summary>
+        /// Posts a form-encoded refresh_token grant and maps the reply's JSON onto MlToken by
+        /// property name. An error reply that still parses gives an MlToken with unset fields. Any
+        /// exception, such as null or non-JSON content, makes the method return null.
+        /// </summary>
+        public MlToken GetToken(string grant_type, string client_id, string client_secret, string refresh_token)
+        {
+            MlToken tk = new MlToken();
+
+            try
+            {
+                var client = new RestClient("https://api.mercadolibre.com/oauth/token");
+                var request = new RestRequest();
+                request.AddHeader("accept", "application/json");
+                request.AddHeader("content-type", "application/x-www-form-urlencoded");
+                request.AddParameter("grant_type", grant_type, ParameterType.GetOrPost);
+                request.AddParameter("client_id", client_id, ParameterType.GetOrPost);
+                request.AddParameter("client_secret", client_secret, ParameterType.GetOrPost);
+                request.AddParameter("refresh_token", refresh_token, ParameterType.GetOrPost);
+                var response = client.ExecutePost(request);
+
+                tk = JsonSerializer.Deserialize<MlToken>(response.Content);
+            }
+            catch (Exception ex)
+            {
+                tk = null;
+            }
+
+            return tk;
+
+        }
+    }
+}
