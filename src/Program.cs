@@ -19,12 +19,12 @@ class Program
         var ClienteSAP = configuration.GetSection("ClienteSAP:Datos").GetChildren();
 
 
-        List<string> sBD = new List<string>();
         List<List<string>> sLstBDs = new List<List<string>>(); 
         
         // Each child of ClienteSAP:Datos adds its own child values in configuration order.
         foreach (var clientSAP in ClienteSAP)
         {
+            List<string> sBD = new List<string>();
             foreach (var smSAP in clientSAP.GetChildren())
             {
                 sBD.Add(smSAP.Value);

@@ -1,7 +1,8 @@
 /*
  * Stand-in for the program's SQL Server database: the SP_MKP_* procedures that Data/Datos.cs calls,
  * with its parameters and the columns it reads by position, over the tables of Store's "database"
- * section (webhooks, tokens, saleOrders, saleOrderLines). TdsServer hands each call to Call.
+ * section (webhooks, tokens, saleOrders, saleOrderLines). TdsServer hands each call to Call; an
+ * insert reports its undo, for a transaction that rolls back.
  */
 using System.Globalization;
 using System.Text.Json.Nodes;
@@ -15,7 +16,7 @@ namespace Stubs
             ["SP_MKP_SELECT_SOWEBHOOK"] = [],
             ["SP_MKP_UPDATE_SALE_ORDER_WH"] = ["@SaleOrder"],
             ["SP_MKP_SELECT_DATOS_TOKEN_WH"] = ["@Seller"],
-            ["SP_MKP_UPDATE_DATOS_TOKEN_WH"] = ["@Seller", "@TokenTime", "@AccessToken"],
+            ["SP_MKP_UPDATE_DATOS_TOKEN_WH"] = ["@Seller", "@TokenTime", "@AccessToken", "@RefreshToken"],
             ["SP_MKP_INSERT_SO"] = ["@MkpNumber", "@OrderDate", "@SapNumber", "@MkpId", "@CustomerId", "@Customer", "@NickName",
                 "@CalleNum", "@Colonia", "@Municipio", "@CodigoPostal", "@Estado", "@Pais", "@Envio", "@EstatusLogistica", "@Monto",
                 "@Logistica", "@GuiaPdf", "@CuentaAlias", "@Seller", "@Estatus", "@ShippingId"],
@@ -75,6 +76,7 @@ namespace Stubs
                         {
                             token["TokenTime"] = Arg("@TokenTime");
                             token["AccessToken"] = Arg("@AccessToken");
+                            token["RefreshToken"] = Arg("@RefreshToken");
                             result.RowsAffected++;
                         }
                         break;
@@ -83,8 +85,17 @@ namespace Stubs
                         var row = new JsonObject();
                         foreach (var name in declared)
                             row[name.TrimStart('@')] = args.GetValueOrDefault(name) switch { double number => number, int number => number, _ => Arg(name) };
-                        Store.Table(db, procedure == "SP_MKP_INSERT_SO" ? "saleOrders" : "saleOrderLines").Add(row);
+                        var table = Store.Table(db, procedure == "SP_MKP_INSERT_SO" ? "saleOrders" : "saleOrderLines");
+                        table.Add(row);
                         result.RowsAffected = 1;
+                        result.Undo = () =>
+                        {
+                            lock (Store.Gate)
+                            {
+                                table.Remove(row);
+                                Store.Save();
+                            }
+                        };
                         break;
                     case "SP_MKP_SELECT_EXISTS_SO_PACKID":
                         result.Columns.Add("MkpNumber");

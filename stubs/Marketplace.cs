@@ -2,7 +2,8 @@
  * Stand-in for the marketplace's REST API (api.mercadolibre.com) and the invoicing API
  * (www.facturapi.io), served over HTTPS by StandIns. Answers come from Store's "marketplace" and
  * "invoicing" sections: orders, packs, shipments (with their costs), items, brands, the OAuth
- * refresh_token grant, buyer messages kept per pack, shipping labels made as small PDFs, and
+ * refresh_token grant (each refresh token is good for one refresh and is replaced by a new one),
+ * buyer messages kept per pack, shipping labels made as small PDFs, and
  * receipts kept with a self-invoice link of their own.
  */
 using System.Globalization;
@@ -27,9 +28,12 @@ namespace Stubs
                 if (form["grant_type"] != "refresh_token" || Store.Child(market, "refreshTokens")[refresh] is not JsonNode user)
                     return Results.Json(new { message = "invalid_grant", error = "invalid_grant", status = 400 }, statusCode: 400);
                 var access = "APP_USR-" + Guid.NewGuid().ToString("N");
+                var next = "TG-" + Guid.NewGuid().ToString("N");
                 Store.Table(market, "accessTokens").Add(access);
+                Store.Child(market, "refreshTokens").Remove(refresh);
+                Store.Child(market, "refreshTokens")[next] = user.ToString();
                 Store.Save();
-                return Results.Json(new { access_token = access, token_type = "Bearer", expires_in = 21600, scope = "offline_access read write", user_id = long.Parse(user.ToString()), refresh_token = refresh });
+                return Results.Json(new { access_token = access, token_type = "Bearer", expires_in = 21600, scope = "offline_access read write", user_id = long.Parse(user.ToString()), refresh_token = next });
             });
             Route(app, "GET", "/orders/{id}", true, (context, market, body) => Found(market, "orders", Id(context)));
             Route(app, "GET", "/orders/{id}/shipments", true, (context, market, body) =>

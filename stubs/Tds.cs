@@ -1,8 +1,10 @@
 // A small stand-in for SQL Server: it speaks just enough TDS (Tabular Data Stream, the protocol of
 // SQL Server) for System.Data.SqlClient to log in and call stored procedures (CommandType.StoredProcedure,
 // which SqlClient sends as RPC requests). The procedures themselves live elsewhere: each call is handed to
-// the function given to the constructor. No encryption, no password check, no SQL batches, no output
-// parameters. Written from the public protocol description (MS-TDS), TDS 7.4.
+// the function given to the constructor. Local transactions (SqlConnection.BeginTransaction) are kept per
+// connection: a rollback, a reset or a dropped connection undoes the changes that the procedures called in
+// them report. No encryption, no password check, no SQL batches, no output parameters. Written from the
+// public protocol description (MS-TDS), TDS 7.4.
 using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
@@ -16,6 +18,22 @@ namespace Stubs
         public List<string> Columns { get; } = new();   // empty: the procedure sends no result set
         public List<object?[]> Rows { get; } = new();   // each value: string, DateTime or null
         public int RowsAffected { get; set; }
+        public Action? Undo { get; set; }                // reverses the call's changes, if a transaction rolls back
+    }
+
+    /// <summary>A local transaction open on one connection, with the undo of each change made in it.</summary>
+    sealed class Transaction
+    {
+        static long lastId;
+        public readonly long Id = Interlocked.Increment(ref lastId);
+        public readonly List<Action> Undo = new();
+
+        public void Rollback()
+        {
+            for (int i = Undo.Count - 1; i >= 0; i--)
+                Undo[i]();
+            Undo.Clear();
+        }
     }
 
     /// <summary>Listens on 127.0.0.1 and answers SqlClient's logins and stored-procedure calls.</summary>
@@ -53,6 +71,7 @@ namespace Stubs
 
         async Task Serve(TcpClient client)
         {
+            Transaction? transaction = null;
             try
             {
                 client.NoDelay = true;
@@ -62,11 +81,17 @@ namespace Stubs
                     var (type, status, message) = await ReadMessage(stream);
                     if ((status & 0x02) != 0)
                         continue;  // "ignore this event": the client abandoned the message half-sent
+                    if ((status & 0x08) != 0)
+                    {
+                        transaction?.Rollback();  // a reset pooled connection ends its open transaction
+                        transaction = null;
+                    }
                     byte[]? answer = type switch
                     {
                         0x12 => PreLoginAnswer(),
                         0x10 => LoginAnswer(),
-                        0x03 => RpcAnswer(message),
+                        0x03 => RpcAnswer(message, transaction),
+                        0x0E => TransactionAnswer(message, ref transaction),
                         0x01 => Tokens(w => { Error(w, "only stored procedures are served", ""); Done(w, 0xFD, 0x0002, 0, 0); }),
                         0x06 => Tokens(w => Done(w, 0xFD, 0x0020, 0, 0)),  // attention: acknowledge
                         _ => null,
@@ -86,12 +111,13 @@ namespace Stubs
             }
             finally
             {
+                transaction?.Rollback();
                 client.Dispose();
             }
         }
 
         // Reads one message, which may span several packets. The reset bits (0x08, 0x10: a reused pooled
-        // connection) need no action, as the stub keeps no session state; 0x04 just marks "more to come".
+        // connection) are left to the caller; 0x04 just marks "more to come".
         static async Task<(byte Type, byte Status, byte[] Data)> ReadMessage(NetworkStream stream)
         {
             var data = new MemoryStream();
@@ -151,7 +177,7 @@ namespace Stubs
             Done(w, 0xFD, 0, 0, 0);
         });
 
-        byte[] RpcAnswer(byte[] message)
+        byte[] RpcAnswer(byte[] message, Transaction? transaction)
         {
             string procedure = "";
             try
@@ -170,6 +196,8 @@ namespace Stubs
                     parameters[name] = (status & 0x02) != 0 ? null : value;  // 0x02: "default", a C# null
                 }
                 var result = call(procedure, parameters);
+                if (result.Undo != null)
+                    transaction?.Undo.Add(result.Undo);
                 return Tokens(w =>
                 {
                     WriteResult(w, result);
@@ -181,6 +209,31 @@ namespace Stubs
             {
                 return Tokens(w => { Error(w, e.Message, procedure); Done(w, 0xFE, 0x0002, 0x00E0, 0); });
             }
+        }
+
+        // Transaction manager request: after ALL_HEADERS, the request type: 5 begin, 7 commit, 8 rollback.
+        // The answer is ENVCHANGE 8, 9 or 10 with the transaction's 8-byte descriptor as the new value
+        // (begin) or the old one (commit, rollback).
+        static byte[] TransactionAnswer(byte[] message, ref Transaction? transaction)
+        {
+            var r = new BinaryReader(new MemoryStream(message));
+            r.BaseStream.Position = r.ReadUInt32();  // skip ALL_HEADERS
+            ushort request = r.ReadUInt16();
+            if (request is not (5 or 7 or 8))
+                return Tokens(w => { Error(w, $"transaction request {request} is not supported", ""); Done(w, 0xFD, 0x0002, 0, 0); });
+            if (request == 8)
+                transaction?.Rollback();
+            var ended = transaction;
+            transaction = request == 5 ? new Transaction() : null;
+            byte[] begun = [8, .. BitConverter.GetBytes(transaction?.Id ?? 0)], closed = [8, .. BitConverter.GetBytes(ended?.Id ?? 0)];
+            return Tokens(w =>
+            {
+                if (request == 5)
+                    EnvChange(w, 8, begun);
+                else
+                    EnvChange(w, (byte)(request == 7 ? 9 : 10), [0], closed);
+                Done(w, 0xFD, 0, 0, 0);
+            });
         }
 
         static object? ReadValue(BinaryReader r, byte type)
@@ -327,13 +380,14 @@ namespace Stubs
             w.Write(rowCount);
         }
 
-        static void EnvChange(BinaryWriter w, byte type, byte[] newValue)
+        static void EnvChange(BinaryWriter w, byte type, byte[] newValue, byte[]? oldValue = null)
         {
+            oldValue ??= [0];  // empty
             w.Write((byte)0xE3);
-            w.Write((ushort)(1 + newValue.Length + 1));
+            w.Write((ushort)(1 + newValue.Length + oldValue.Length));
             w.Write(type);
             w.Write(newValue);
-            w.Write((byte)0);  // old value: empty
+            w.Write(oldValue);
         }
 
         static byte[] Tokens(Action<BinaryWriter> write)

@@ -1,4 +1,6 @@
+using System.Text.Json;
 using ConsoleAppWebHook.Data;
+using ConsoleAppWebHook.Models;
 using Stubs;
 
 namespace ConsoleAppWebHook.Tests
@@ -24,11 +26,24 @@ namespace ConsoleAppWebHook.Tests
         {
             Hosts.Start();
             var tokens = new MLTokenData();
+            var stored = Hosts.Rows("database", "tokens")[0]!;
 
             var refreshed = tokens.GetMLToken(Hosts.Connection, "123456789");
             Assert.NotEqual("APP_USR-expired", refreshed.AccessToken);
             Assert.Contains(refreshed.AccessToken, Hosts.Rows("marketplace", "accessTokens").Select(token => token!.ToString()));
             Assert.Equal("DORRETIX", refreshed.Alias);
+            Assert.Equal(refreshed.AccessToken, tokens.GetMLToken(Hosts.Connection, "123456789").AccessToken);
+
+            // Six hours later the refresh token that came with the last refresh is the one used.
+            stored["TokenTime"] = "2026-01-05T08:00:00";
+            var again = tokens.GetMLToken(Hosts.Connection, "123456789");
+            Assert.NotEqual(refreshed.AccessToken, again.AccessToken);
+            Assert.Equal(again.AccessToken, JsonSerializer.Deserialize<Token>(JsonSerializer.Serialize(again))!.AccessToken);
+
+            stored["TokenTime"] = "2026-01-05T08:00:00";
+            Store.Data["marketplace"]!["refreshTokens"]!.AsObject().Clear();
+            Assert.Throws<InvalidOperationException>(() => tokens.GetMLToken(Hosts.Connection, "123456789"));
+            Assert.Equal(again.AccessToken, stored["AccessToken"]!.ToString());
 
             tokens.SetAppsettings(Hosts.Connection, "APP_USR-fresh", "TG-refresh-123456789", "123456789");
             var kept = tokens.GetMLToken(Hosts.Connection, "123456789");
@@ -46,6 +61,11 @@ namespace ConsoleAppWebHook.Tests
             Assert.True(datos.AddSaleOrder(Hosts.Connection, Hosts.Order("3000009", ("BAL-100", 2, 10, "2000"), ("FIL-200", 1, 4, "2000")), "150000077"));
             Assert.True(datos.AddSaleOrder(Hosts.Connection, Hosts.Order("3000010", ("AMO-300", 2, 1, "2230")), "0"));
             Assert.True(datos.UpdateSelInvLink(Hosts.Connection, "3000009", "https://www.facturapi.io/receipts/r1/self-invoice"));
+            var withoutLines = Hosts.Order("3000011");
+            withoutLines.ItemsDetail = null!;
+            Assert.False(datos.AddSaleOrder(Hosts.Connection, withoutLines, "150000078"));
+
+            Assert.Equal("", datos.GetPackId(Hosts.Connection, "3000011"));
 
             Assert.Equal("3000009", datos.GetPackId(Hosts.Connection, "3000009"));
             Assert.True(datos.GetExistSAPNumber(Hosts.Connection, "3000009"));

@@ -27,6 +27,7 @@ namespace ConsoleAppWebHook.Tests
             seed["marketplace"]!["accessTokens"]!.AsArray().Add(Seller.AccessToken);
             change?.Invoke(seed);
             StandIns.Start(seed, Directory.CreateTempSubdirectory("webhook-stubs-").FullName);
+            Directory.CreateDirectory("Guias");
         }
 
         public static JsonArray Rows(string section, string table) => Store.Data[section]![table]!.AsArray();

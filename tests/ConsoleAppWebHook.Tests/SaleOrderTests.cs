@@ -1,5 +1,6 @@
 using System.Text.Json.Nodes;
 using ConsoleAppWebHook.Data;
+using Microsoft.Extensions.Configuration;
 using Stubs;
 
 namespace ConsoleAppWebHook.Tests
@@ -18,7 +19,6 @@ namespace ConsoleAppWebHook.Tests
         public void RunEntersThePackHoldsTheShortOrderAndChangesNothingTheSecondTime()
         {
             Hosts.Start();
-            Directory.CreateDirectory("Guias");
             File.Delete("Guias/3000001.pdf");
             File.Delete("Guias/2000003.pdf");
 
@@ -55,6 +55,44 @@ namespace ConsoleAppWebHook.Tests
             Assert.Empty(Hosts.Rows("erp", "orders"));
             Assert.Single(Hosts.Rows("database", "saleOrders"));
             Assert.Empty(Hosts.Rows("database", "saleOrderLines"));
+        }
+
+        [Fact]
+        public void FailingNotificationStaysPendingAndOrdersWithMissingFieldsGoOn()
+        {
+            Hosts.Start(seed =>
+            {
+                seed["database"]!["webhooks"]!.AsArray().Insert(0, new JsonObject { ["SaleOrder"] = "orders/2999999", ["Seller"] = "123456789", ["Processed"] = false });
+                seed["marketplace"]!["orders"]!["2000003"]!["shipping"]!["id"] = null;
+                seed["marketplace"]!["shipments"]!["4000001"]!["receiver_address"]!.AsObject().Remove("neighborhood");
+                seed["marketplace"]!["brands"]!["5501"]!.AsObject().Remove("name");
+            });
+
+            Assert.False(new SaleOrder().AddSaleOrderML(new Datos().GetSOWebhook(Hosts.Connection), Hosts.Connection, Hosts.Configuration, []));
+
+            var orders = Hosts.Rows("database", "saleOrders");
+            Assert.Equal(["3000001", "2000003"], orders.Select(order => Text(order, "MkpNumber")));
+            Assert.Equal("-", Text(orders[0], "Colonia"));
+            Assert.Null(orders[1]!["ShippingId"]);
+            Assert.All(Hosts.Rows("database", "saleOrderLines"), line => Assert.Equal("", Text(line, "OfficialStore")));
+            Assert.Equal(["orders/2999999"], new Datos().GetSOWebhook(Hosts.Connection).Select(hook => hook.saleOrderML));
+        }
+
+        [Fact]
+        public void OrderTheErpRefusesIsNotStoredAndStaysPending()
+        {
+            Hosts.Start();
+            var configuration = new ConfigurationBuilder().AddConfiguration(Hosts.Configuration).AddInMemoryCollection(new Dictionary<string, string?>
+            {
+                ["WSDL:Z91CiosadigCrearPedido"] = "https://api.mercadolibre.com/sap/bc/srt/rfc/sap/z91ciosadigcrearpedido",  // answers 404
+            }).Build();
+
+            Assert.False(new SaleOrder().AddSaleOrderML(new Datos().GetSOWebhook(Hosts.Connection)[..1], Hosts.Connection, configuration, []));
+
+            Assert.Empty(Hosts.Rows("database", "saleOrders"));
+            Assert.Empty(Hosts.Rows("invoicing", "receipts"));
+            Assert.Empty(Hosts.Mails());
+            Assert.Equal(["orders/2000001", "orders/2000003"], new Datos().GetSOWebhook(Hosts.Connection).Select(hook => hook.saleOrderML));
         }
 
         [Fact]

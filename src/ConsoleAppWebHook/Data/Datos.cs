@@ -4,8 +4,7 @@
  * exists, and inserting an order header with its lines and later its self-invoice link. Each
  * method opens its own connection, runs its procedure and closes it, so no state is shared between
  * calls. Errors are caught inside every method: readers return what they had gathered or defaults,
- * UpdDatosToken and UpdWebHookStatus always return true, and only AddSaleOrder and
- * UpdateSelInvLink return false on an exception.
+ * and writers return false on an exception.
  */
 using System.Data.SqlClient;
 using System.Text.Json;
@@ -108,12 +107,13 @@ namespace ConsoleAppWebHook.Data
         }
 
         /// <summary>
-        /// Writes a new access token and its issue time for a seller. tokenTime arrives as text and
-        /// is parsed with the current culture, so it must be in a format DateTime.Parse accepts.
-        /// SetAppsettings passes DateTime.Now.ToString(), which parses back under the same culture.
-        /// A parse failure is caught with any other error, and the method still returns true.
+        /// Writes a new access token, its refresh token and its issue time for a seller. tokenTime
+        /// arrives as text and is parsed with the current culture, so it must be in a format
+        /// DateTime.Parse accepts. SetAppsettings passes DateTime.Now.ToString(), which parses back
+        /// under the same culture. A parse failure is caught with any other error, and the method
+        /// returns false.
         /// </summary>
-        public Boolean UpdDatosToken(string connectionStr, string seller, string tokenTime, string accessToken)
+        public Boolean UpdDatosToken(string connectionStr, string seller, string tokenTime, string accessToken, string refreshToken)
         {
             using (SqlConnection conn = new SqlConnection(connectionStr))
             {
@@ -125,6 +125,7 @@ namespace ConsoleAppWebHook.Data
                         cmd.Parameters.Add("@Seller", SqlDbType.VarChar).Value = seller;
                         cmd.Parameters.Add("@TokenTime", SqlDbType.DateTime).Value = DateTime.Parse(tokenTime);
                         cmd.Parameters.Add("@AccessToken", SqlDbType.VarChar).Value = accessToken;
+                        cmd.Parameters.Add("@RefreshToken", SqlDbType.VarChar).Value = refreshToken;
 
                         conn.Open();
 
@@ -133,6 +134,7 @@ namespace ConsoleAppWebHook.Data
                     catch (Exception ex)
                     {
                         ex.Message.ToString();
+                        return false;
                     }
 
                 }
@@ -145,7 +147,7 @@ namespace ConsoleAppWebHook.Data
 
         /// <summary>
         /// Runs SP_MKP_UPDATE_SALE_ORDER_WH for one sale order and, like UpdDatosToken, returns
-        /// true whether or not the update ran.
+        /// false when the update failed.
         /// </summary>
         public Boolean UpdWebHookStatus(string connectionStr, string saleOrder)
         {
@@ -165,6 +167,7 @@ namespace ConsoleAppWebHook.Data
                     catch (Exception ex)
                     {
                         ex.Message.ToString();
+                        return false;
                     }
 
                 }
@@ -261,9 +264,9 @@ namespace ConsoleAppWebHook.Data
 
         /// <summary>
         /// Inserts an order header through SP_MKP_INSERT_SO, then calls SP_MKP_INSERT_SO_DETAIL
-        /// once per entry in ItemsDetail. All of these calls share one open connection and run
-        /// without a transaction. If an error occurs after the header is written, the header and
-        /// any earlier lines stay stored and the method returns false.
+        /// once per entry in ItemsDetail. All of these calls share one open connection and one
+        /// transaction. If an error occurs after the header is written, nothing stays stored and
+        /// the method returns false.
         /// </summary>
         public Boolean AddSaleOrder(string connectionStr, OrderModel orderModel, string sapNumber)
         {
@@ -271,6 +274,7 @@ namespace ConsoleAppWebHook.Data
             {
                 using (SqlConnection conn = new SqlConnection(connectionStr))
                 {
+                    SqlTransaction transaction;
                     using (SqlCommand cmd = new SqlCommand("SP_MKP_INSERT_SO", conn))
                     {
                         cmd.CommandType = CommandType.StoredProcedure;
@@ -299,16 +303,18 @@ namespace ConsoleAppWebHook.Data
                         cmd.Parameters.Add("@ShippingId", SqlDbType.VarChar).Value = orderModel.ShippingId;
 
                         conn.Open();
+                        transaction = conn.BeginTransaction();
+                        cmd.Transaction = transaction;
 
                         cmd.ExecuteNonQuery();
                     }
 
                     // The connection opened for the header stays open for these calls. An empty
                     // ItemsDetail writes only the header, and a null one throws after the header
-                    // has already been inserted.
+                    // has been inserted, which then is not committed.
                     foreach (Orden Items in orderModel.ItemsDetail)
                     {
-                        using (SqlCommand cmdItems = new SqlCommand("SP_MKP_INSERT_SO_DETAIL", conn))
+                        using (SqlCommand cmdItems = new SqlCommand("SP_MKP_INSERT_SO_DETAIL", conn, transaction))
                         {
                             cmdItems.CommandType = CommandType.StoredProcedure;
                             cmdItems.Parameters.Add("@PackId", SqlDbType.VarChar).Value = Items.PackId;
@@ -332,6 +338,7 @@ namespace ConsoleAppWebHook.Data
                         }
                     }
 
+                    transaction.Commit();
                     conn.Close();
                 }
 

@@ -19,9 +19,10 @@ namespace ConsoleAppWebHook.Data
         /// Enters an order at most once: if its number already has a stored ERP entry, both
         /// branches are skipped. An order goes to the ERP through SOAP only when every item is
         /// covered by QuantitySAP and all items share one Centro. Otherwise it is stored with id
-        /// "0" and staff are mailed. Always returns true, whatever happened.
+        /// "0" and staff are mailed. Returns false when the ERP gives no order number or the held
+        /// order could not be stored, so the notification stays pending; true otherwise.
         /// </summary>
-        public object CrearPedidoSAPAsync(string url, string user, string password, OrderModel orderModel, string connectionStr, Token tokenInfo, string urlSat, string tokenInv)
+        public bool CrearPedidoSAPAsync(string url, string user, string password, OrderModel orderModel, string connectionStr, Token tokenInfo, string urlSat, string tokenInv)
         {
             Datos db = new Datos();
 
@@ -55,7 +56,8 @@ namespace ConsoleAppWebHook.Data
                 if(!exist)
                 {
                     //Add Order
-                    AddSaleOrderWithOutStock(connectionStr, orderModel, db);
+                    if (!AddSaleOrderWithOutStock(connectionStr, orderModel, db))
+                        return false;
                     //Send Mail
                     SendMail(orderModel.NoOrden, listNpc);
                 }
@@ -185,14 +187,16 @@ namespace ConsoleAppWebHook.Data
                         XNamespace ns = xDocument.Root.GetDefaultNamespace();
 
                         // Keeps the last EvPedido found. On a non-success status or a missing
-                        // element, idCrearSAP stays empty and the order below is still stored with
-                        // it.
+                        // element, idCrearSAP stays empty and the order goes no further.
                         foreach (XElement element in xDocument.Descendants(ns + "EvPedido"))
                         {          
                             idCrearSAP = element.Value;
                         }
                     }
                 }
+
+                if (idCrearSAP == string.Empty)
+                    return false;
 
                 //updating of necesary object in db
                 db.AddSaleOrder(connectionStr, orderModel, idCrearSAP);
@@ -412,7 +416,7 @@ namespace ConsoleAppWebHook.Data
         {
             try
             {
-                SmtpClient mySmtpClient = new SmtpClient("smtp.gmail.com", 587);
+                using SmtpClient mySmtpClient = new SmtpClient("smtp.gmail.com", 587);
 
                 // set smtp-client with basicAuthentication
                 mySmtpClient.EnableSsl = true;
@@ -425,7 +429,7 @@ namespace ConsoleAppWebHook.Data
                 MailAddress from = new MailAddress("noreply@market.example");
 
                 //crear mensaje
-                MailMessage myMail= new MailMessage();
+                using MailMessage myMail= new MailMessage();
 
                 myMail.From = from;
 
@@ -466,7 +470,7 @@ namespace ConsoleAppWebHook.Data
         {
             try
             {
-                SmtpClient mySmtpClient = new SmtpClient("smtp.gmail.com", 587);
+                using SmtpClient mySmtpClient = new SmtpClient("smtp.gmail.com", 587);
 
                 // set smtp-client with basicAuthentication
                 mySmtpClient.EnableSsl = true;
@@ -479,7 +483,7 @@ namespace ConsoleAppWebHook.Data
                 MailAddress from = new MailAddress("noreply@market.example");
 
                 //crear mensaje
-                MailMessage myMail = new MailMessage();
+                using MailMessage myMail = new MailMessage();
 
                 myMail.From = from;
 

@@ -61,7 +61,7 @@ namespace ConsoleAppWebHook.Data
                 }
 
                 rcb.Items = listRcb;
-                RestClient client = new RestClient("https://www.facturapi.io/v2/receipts");
+                using RestClient client = new RestClient("https://www.facturapi.io/v2/receipts");
                 var request = new RestRequest();
 
                 request.AddHeader("accept", "application/json");

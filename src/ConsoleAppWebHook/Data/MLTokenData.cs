@@ -1,8 +1,8 @@
 /*
  * Supplies a seller's marketplace access token and refreshes it through the OAuth token endpoint
  * when the stored one is six hours old or more. GetMLToken reads the stored token through Datos,
- * GetToken performs the refresh_token grant, and SetAppsettings writes a token and the current
- * time back through UpdDatosToken.
+ * GetToken performs the refresh_token grant, and SetAppsettings writes a token pair and the
+ * current time back through UpdDatosToken.
  */
 using System.Text.Json;
 using ConsoleAppWebHook.Models;
@@ -18,9 +18,9 @@ namespace ConsoleAppWebHook.Data
 
         /// <summary>
         /// Compares the current local time with the stored TokenTime. For example, a token stored
-        /// at 08:00 is returned unchanged at 13:59 and refreshed at 14:00. On refresh, only
-        /// AccessToken is replaced: RefreshToken and TokenTime keep their stored values, and
-        /// nothing is written back here.
+        /// at 08:00 is returned unchanged at 13:59 and refreshed at 14:00. On refresh, AccessToken
+        /// is replaced and the new token pair is stored with the current time through
+        /// SetAppsettings; a refresh that gives no access token throws.
         /// </summary>
         public Token GetMLToken(string _conexionSQL, string seller)
         {
@@ -40,7 +40,10 @@ namespace ConsoleAppWebHook.Data
                 string refresh_token = tokenInfo.RefreshToken;
 
                 mlToken = new MLTokenData().GetToken(grant_type, client_id, client_secret, refresh_token);
+                if (mlToken?.access_token == null)
+                    throw new InvalidOperationException("The token of seller " + seller + " could not be refreshed.");
                 tokenInfo.AccessToken = mlToken.access_token;
+                SetAppsettings(_conexionSQL, mlToken.access_token, mlToken.refresh_token, seller);
             }
 
             return tokenInfo;
@@ -49,13 +52,12 @@ namespace ConsoleAppWebHook.Data
 
         /// <summary>
         /// Stamps the token with the current local time, so GetMLToken's six-hour countdown
-        /// restarts from this call. It returns true whatever the database outcome.
+        /// restarts from this call. It returns false when the database did not take it.
         /// </summary>
         public Boolean SetAppsettings(string _conexionSQL, string token, string refresh_token, string cuenta)
         {
             Datos Datos = new Datos();
-            Datos.UpdDatosToken(_conexionSQL, cuenta, DateTime.Now.ToString(), token);
-            return true;
+            return Datos.UpdDatosToken(_conexionSQL, cuenta, DateTime.Now.ToString(), token, refresh_token);
         }
 
         /// <summary>

@@ -28,12 +28,12 @@ namespace ConsoleAppWebHook.Data
 
         }
         /// <summary>
-        /// Every exception is caught and printed, and the method always returns true, so the caller
-        /// cannot tell from the result whether any notification was processed. A failure partway
-        /// through the list skips all remaining notifications in that run.
+        /// Every exception is caught and printed. A notification that fails stays pending and the
+        /// rest of the list goes on; the method returns false when any of them failed.
         /// </summary>
         public bool AddSaleOrderML(List<ConsoleAppWebHook.Models.WebHook> saleOrders, string connectionString, IConfiguration configuration, List<List<string>> listClientSAP)
         {
+            bool processed = true;
             try
             {
                 string _usuario = configuration.GetSection("WSDL:Creditentials:usuario").Value;
@@ -48,6 +48,8 @@ namespace ConsoleAppWebHook.Data
                 // wd.saleOrderML must be a relative path such as an orders resource.
                 foreach (ConsoleAppWebHook.Models.WebHook wd in saleOrders)
                 {
+                    try
+                    {
                     DorretixWSDL createOrder = new DorretixWSDL();
                     ConsoleAppWebHook.Models.OrdersML orderId = new ConsoleAppWebHook.Models.OrdersML();
                     ConsoleAppWebHook.Models.Packs packsID = new ConsoleAppWebHook.Models.Packs();
@@ -71,7 +73,7 @@ namespace ConsoleAppWebHook.Data
                     // order id.
                     JsonNode packIdNote = packID["pack_id"];
                     // Indexing ["id"] throws when the order has no shipping object at all. That
-                    // lands in the outer catch and ends the whole run.
+                    // lands in the catch below and ends this notification only.
                     JsonNode shipping = packID["shipping"]["id"];
                     if (packIdNote == null)
                     {
@@ -235,7 +237,7 @@ namespace ConsoleAppWebHook.Data
                         order.Cuenta = tokenInfo.Alias;
                         order.Seller = tokenInfo.UserToken;
                         order.Estatus = orderId.Status.ToString();
-                        order.ShippingId = shipid.ToString();
+                        order.ShippingId = shipid;
 
                         string _method1 = configuration.GetSection("WSDL:Z91CiosadigCrearPedido").Value;
                         string _method2_2 = configuration.GetSection("WSDL:Z92MarketProductos").Value;
@@ -243,34 +245,43 @@ namespace ConsoleAppWebHook.Data
 
 
 
-                        // The call returns a Task that is never awaited, so addSO is never null.
-                        // The notification is marked as processed before the ERP order has been
-                        // confirmed or even completed.
-                        dynamic addSO = createOrder.CrearPedidoSAPAsync(_method1, _usuario, _path, order, connectionString, tokenInfo, _method2_2, _invoice);
+                        // The notification is marked as processed only when the order was entered
+                        // in the ERP, held, or found already entered.
+                        bool addSO = createOrder.CrearPedidoSAPAsync(_method1, _usuario, _path, order, connectionString, tokenInfo, _method2_2, _invoice);
 
-                        if (addSO != null)
+                        if (addSO)
                         {
                             datos = new Datos();
                             datos.UpdWebHookStatus(connectionString, wd.saleOrderML);
                         }
+                        else
+                            processed = false;
 
 
+                    }
+                    }
+                    catch (Exception ex)
+                    {
+                        Console.WriteLine(ex.Message);
+                        processed = false;
                     }
                 }
             }
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
+                processed = false;
             }
 
 
-            return true;
+            return processed;
         }
 
         /// <summary>
         /// Returns the positional shipment list used by AddSaleOrderML. Any non-OK response gives
-        /// 12 placeholder entries, with "custom" as the mode, so index access still works. An
-        /// exception during parsing returns a partial list, which makes later index reads throw.
+        /// 12 placeholder entries, with "custom" as the mode, so index access still works, and a
+        /// missing address field gives "-". Any other exception returns a partial list, which
+        /// makes later index reads throw.
         /// </summary>
         public async Task<List<string>> getOrderShipmentAsync(string OrderNum, string PackId, string _token, IConfiguration configuration)
         {
@@ -303,13 +314,13 @@ namespace ConsoleAppWebHook.Data
                 shipInfo = JsonSerializer.Deserialize<ConsoleAppWebHook.Models.ShipmentsML>(response.Content);
                 listEnvio.Add(shipInfo.Mode);
                 listEnvio.Add(shipInfo.Status);
-                listEnvio.Add(shipInfo.ReceiverAddress.ReceiverName);
-                listEnvio.Add(shipInfo.ReceiverAddress.AddressLine);
-                listEnvio.Add(shipInfo.ReceiverAddress.Neighborhood.Name);
-                listEnvio.Add(shipInfo.ReceiverAddress.City.Name);
-                listEnvio.Add(shipInfo.ReceiverAddress.ZipCode);
-                listEnvio.Add(shipInfo.ReceiverAddress.State.Name);
-                listEnvio.Add(shipInfo.ReceiverAddress.Country.Name);
+                listEnvio.Add(shipInfo.ReceiverAddress?.ReceiverName ?? "-");
+                listEnvio.Add(shipInfo.ReceiverAddress?.AddressLine ?? "-");
+                listEnvio.Add(shipInfo.ReceiverAddress?.Neighborhood?.Name ?? "-");
+                listEnvio.Add(shipInfo.ReceiverAddress?.City?.Name ?? "-");
+                listEnvio.Add(shipInfo.ReceiverAddress?.ZipCode ?? "-");
+                listEnvio.Add(shipInfo.ReceiverAddress?.State?.Name ?? "-");
+                listEnvio.Add(shipInfo.ReceiverAddress?.Country?.Name ?? "-");
                 listEnvio.Add(shipInfo.LogisticType == null ? "-" : shipInfo.LogisticType.ToString());
 
                 // Labels are fetched only for seller-handled logistic types. Fulfillment shipments
@@ -408,8 +419,8 @@ namespace ConsoleAppWebHook.Data
 
         /// <summary>
         /// Returns two entries: 0 is the item's BRAND attribute value or "", and 1 is the official
-        /// store's brand name or "". Entry 1 is missing when the brand lookup has no name, and the
-        /// list is shorter still on an exception, which makes callers indexing [1] throw.
+        /// store's brand name or "", also when the brand lookup has no name. The list is shorter
+        /// on an exception, which makes callers indexing [1] throw.
         /// </summary>
         public List<string> GetItemDetail(string itemId, ConsoleAppWebHook.Models.Token tokenInfo)
         {
@@ -450,7 +461,7 @@ namespace ConsoleAppWebHook.Data
                     request.AddHeader("Authorization", "Bearer " + tokenInfo.AccessToken);
                     response = client2.ExecuteGet(request);
                     JsonNode brandData = JsonSerializer.Deserialize<JsonNode>(response.Content);
-                    if (brandData["name"] != null) Details.Add(brandData["name"].ToString());
+                    Details.Add(brandData["name"] != null ? brandData["name"].ToString() : "");
                 }
                 else
                 {

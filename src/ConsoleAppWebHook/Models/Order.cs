@@ -266,8 +266,9 @@ namespace ConsoleAppWebHook.Models
     }
 
     /// <summary>
-    /// When serialized, null string properties are left out of the JSON. When read, each property
-    /// maps to a key spelled exactly as the property name, since no JsonPropertyName is given.
+    /// When serialized, null string properties and an unset TokenTime are left out of the JSON.
+    /// When read, each property maps to a key spelled exactly as the property name, since no
+    /// JsonPropertyName is given.
     /// </summary>
     public class Token
     {
@@ -276,7 +277,7 @@ namespace ConsoleAppWebHook.Models
         [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
 
         public string RefreshToken { get; set; }
-        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
 
         public DateTime TokenTime { get; set; }
         [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
