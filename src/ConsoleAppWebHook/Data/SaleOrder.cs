@@ -37,9 +37,9 @@ namespace ConsoleAppWebHook.Data
             try
             {
                 string _usuario = configuration.GetSection("WSDL:Creditentials:usuario").Value;
-                string _path = configuration.GetSection("WSDL:Creditentials:pass").Value;
-                string _method = configuration.GetSection("WSDL:Z92MarketExistencias").Value;
-                string _method2 = configuration.GetSection("WSDL:Z92MarketProductos").Value;
+                string _password = configuration.GetSection("WSDL:Creditentials:pass").Value;
+                string _urlStock = configuration.GetSection("WSDL:Z92MarketExistencias").Value;
+                string _urlSat = configuration.GetSection("WSDL:Z92MarketProductos").Value;
 
 
 
@@ -158,7 +158,7 @@ namespace ConsoleAppWebHook.Data
                             // label URL, 11 ready-to-ship date.
                             envioInfo = getOrderShipmentAsync(orderId.Id.ToString(), packIdNote.ToString(), tokenInfo.AccessToken, configuration).Result;
                             ConsoleAppWebHook.Models.Stock stockInfo = new ConsoleAppWebHook.Models.Stock();
-                            Task<ConsoleAppWebHook.Models.Stock> TaskStockInfo = Stock.GetStockAlmacen(_method, _usuario, _path, orderId.OrderItems[0].Item.SellerSku.ToString() ?? "", storeId, storeCenter);
+                            Task<ConsoleAppWebHook.Models.Stock> TaskStockInfo = Stock.GetStockAlmacen(_urlStock, _usuario, _password, orderId.OrderItems[0].Item.SellerSku.ToString() ?? "", storeId, storeCenter);
 
 
                             // Fulfillment shipments are checked against a single fixed center
@@ -168,14 +168,14 @@ namespace ConsoleAppWebHook.Data
                             {
                                 List<string> storeCenters2 = new List<string>();
                                 storeCenters2.Add("2285");
-                                TaskStockInfo = Stock.GetStockAlmacen(_method, _usuario, _path, orderId.OrderItems[0].Item.SellerSku.ToString() ?? "", storeId, storeCenters2);
+                                TaskStockInfo = Stock.GetStockAlmacen(_urlStock, _usuario, _password, orderId.OrderItems[0].Item.SellerSku.ToString() ?? "", storeId, storeCenters2);
                             }
                             stockInfo = TaskStockInfo.Result;
 
 
                             // The tax-code request is started here and awaited only when the item
                             // line is built, so it overlaps with the item detail lookup.
-                            Task<string> claveSat = createOrder.GetClaveSatNPC(_method2, _usuario, _path, orderId.OrderItems[0].Item.SellerSku.ToString() ?? "");
+                            Task<string> claveSat = createOrder.GetClaveSatNPC(_urlSat, _usuario, _password, orderId.OrderItems[0].Item.SellerSku.ToString() ?? "");
                             List<string> ItemInfo = GetItemDetail(orderId.OrderItems[0].Item.Id.ToString(), tokenInfo);
 
                             ordenHolder.Add(new Orden
@@ -239,15 +239,14 @@ namespace ConsoleAppWebHook.Data
                         order.Estatus = orderId.Status.ToString();
                         order.ShippingId = shipid;
 
-                        string _method1 = configuration.GetSection("WSDL:Z91CiosadigCrearPedido").Value;
-                        string _method2_2 = configuration.GetSection("WSDL:Z92MarketProductos").Value;
+                        string _urlPedido = configuration.GetSection("WSDL:Z91CiosadigCrearPedido").Value;
                         string _invoice = configuration.GetSection("Invoice:Token").Value;
 
 
 
                         // The notification is marked as processed only when the order was entered
                         // in the ERP, held, or found already entered.
-                        bool addSO = createOrder.CrearPedidoSAPAsync(_method1, _usuario, _path, order, connectionString, tokenInfo, _method2_2, _invoice);
+                        bool addSO = createOrder.CrearPedidoSAPAsync(_urlPedido, _usuario, _password, order, connectionString, tokenInfo, _urlSat, _invoice);
 
                         if (addSO)
                         {
