@@ -50,9 +50,8 @@ namespace ConsoleAppWebHook.Data
                 {
                     try
                     {
-                    DorretixWSDL createOrder = new DorretixWSDL();
-                    ConsoleAppWebHook.Models.OrdersML orderId = new ConsoleAppWebHook.Models.OrdersML();
-                    ConsoleAppWebHook.Models.Packs packsID = new ConsoleAppWebHook.Models.Packs();
+                    DorretixWSDL wsdl = new DorretixWSDL();
+                    ConsoleAppWebHook.Models.OrdersML orderML = new ConsoleAppWebHook.Models.OrdersML();
                     Datos datos = new Datos();
 
                     // The same request object, carrying the seller's bearer token, is reused for
@@ -66,26 +65,26 @@ namespace ConsoleAppWebHook.Data
 
                     var response = client.ExecuteGet(request);
 
-                    JsonNode packID = JsonSerializer.Deserialize<JsonNode>(response.Content);
+                    JsonNode orderInfo = JsonSerializer.Deserialize<JsonNode>(response.Content);
 
                     // Orders that belong to no pack have no pack_id, so the order id itself
                     // becomes the pack key. The stored record and the label file name then use the
                     // order id.
-                    JsonNode packIdNote = packID["pack_id"];
+                    JsonNode packId = orderInfo["pack_id"];
                     // Indexing ["id"] throws when the order has no shipping object at all. That
                     // lands in the catch below and ends this notification only.
-                    JsonNode shipping = packID["shipping"]["id"];
-                    if (packIdNote == null)
+                    JsonNode shipping = orderInfo["shipping"]["id"];
+                    if (packId == null)
                     {
-                        packIdNote = packID["id"];
+                        packId = orderInfo["id"];
                     }
 
                     // A pack already stored in the database is skipped, so orders from the same
                     // pack arriving as separate notifications produce only one ERP order.
-                    if ((packIdNote.ToString() != datos.GetPackId(connectionString, packIdNote.ToString())))
+                    if ((packId.ToString() != datos.GetPackId(connectionString, packId.ToString())))
                     {
 
-                        var client2 = new RestClient($"https://api.mercadolibre.com/packs/{packIdNote}", null, null, null);
+                        var client2 = new RestClient($"https://api.mercadolibre.com/packs/{packId}", null, null, null);
                         response = client2.ExecuteGet(request);
                         JsonNode packInfo = JsonSerializer.Deserialize<JsonNode>(response.Content);
                         JsonNode status = packInfo["status"];
@@ -105,12 +104,11 @@ namespace ConsoleAppWebHook.Data
                         }
                         else
                         {
-                            listOrders.Add(new OrderPack() { id = long.Parse(packIdNote.ToString()) });
+                            listOrders.Add(new OrderPack() { id = long.Parse(packId.ToString()) });
                             shipid = shipping == null ? null : shipping.ToString();
 
                         }
 
-                        ConsoleAppWebHook.Models.PackCost costo = new PackCost();
                         double costoEnvio = 0;
                         // The cost is taken only from the sender entry whose user id matches the
                         // token's seller. If no entry matches, the shipping cost stays 0. When
@@ -122,11 +120,11 @@ namespace ConsoleAppWebHook.Data
                             var client3 = new RestClient("https://api.mercadolibre.com/shipments/" + shipid + "/costs", null, null, null);
                             response = client3.ExecuteGet(request);
                             ConsoleAppWebHook.Models.PackCost costHolder = JsonSerializer.Deserialize<ConsoleAppWebHook.Models.PackCost>(response.Content);
-                            foreach (ConsoleAppWebHook.Models.Sender send in costHolder.senders)
+                            foreach (ConsoleAppWebHook.Models.Sender sender in costHolder.senders)
                             {
-                                if (send.user_id.ToString() == tokenInfo.UserToken)
+                                if (sender.user_id.ToString() == tokenInfo.UserToken)
                                 {
-                                    costoEnvio = send.cost;
+                                    costoEnvio = sender.cost;
 
                                 }
 
@@ -148,17 +146,14 @@ namespace ConsoleAppWebHook.Data
                         {
                             client2 = new RestClient($"https://api.mercadolibre.com/orders/{op.id}", null, null, null);
                             response = client2.ExecuteGet(request);
-                            orderId = JsonSerializer.Deserialize<ConsoleAppWebHook.Models.OrdersML>(response.Content);
-
-                            DorretixWSDL Stock = new DorretixWSDL();
+                            orderML = JsonSerializer.Deserialize<ConsoleAppWebHook.Models.OrdersML>(response.Content);
 
                             // .Result blocks on the async call. The returned list has a fixed
                             // positional layout: 0 mode, 1 status, 2 receiver name, 3 street, 4
                             // neighborhood, 5 city, 6 zip, 7 state, 8 country, 9 logistic type, 10
                             // label URL, 11 ready-to-ship date.
-                            envioInfo = getOrderShipmentAsync(orderId.Id.ToString(), packIdNote.ToString(), tokenInfo.AccessToken, configuration).Result;
-                            ConsoleAppWebHook.Models.Stock stockInfo = new ConsoleAppWebHook.Models.Stock();
-                            Task<ConsoleAppWebHook.Models.Stock> TaskStockInfo = Stock.GetStockAlmacen(_urlStock, _usuario, _password, orderId.OrderItems[0].Item.SellerSku.ToString() ?? "", storeId, storeCenter);
+                            envioInfo = getOrderShipmentAsync(orderML.Id.ToString(), packId.ToString(), tokenInfo.AccessToken, configuration).Result;
+                            Task<ConsoleAppWebHook.Models.Stock> TaskStockInfo = wsdl.GetStockAlmacen(_urlStock, _usuario, _password, orderML.OrderItems[0].Item.SellerSku.ToString() ?? "", storeId, storeCenter);
 
 
                             // Fulfillment shipments are checked against a single fixed center
@@ -166,42 +161,42 @@ namespace ConsoleAppWebHook.Data
                             // line above is still running, but its result is discarded.
                             if (envioInfo[9] == "fulfillment")
                             {
-                                List<string> storeCenters2 = new List<string>();
-                                storeCenters2.Add("2285");
-                                TaskStockInfo = Stock.GetStockAlmacen(_urlStock, _usuario, _password, orderId.OrderItems[0].Item.SellerSku.ToString() ?? "", storeId, storeCenters2);
+                                List<string> fulfillmentCenters = new List<string>();
+                                fulfillmentCenters.Add("2285");
+                                TaskStockInfo = wsdl.GetStockAlmacen(_urlStock, _usuario, _password, orderML.OrderItems[0].Item.SellerSku.ToString() ?? "", storeId, fulfillmentCenters);
                             }
-                            stockInfo = TaskStockInfo.Result;
+                            ConsoleAppWebHook.Models.Stock stockInfo = TaskStockInfo.Result;
 
 
                             // The tax-code request is started here and awaited only when the item
                             // line is built, so it overlaps with the item detail lookup.
-                            Task<string> claveSat = createOrder.GetClaveSatNPC(_urlSat, _usuario, _password, orderId.OrderItems[0].Item.SellerSku.ToString() ?? "");
-                            List<string> ItemInfo = GetItemDetail(orderId.OrderItems[0].Item.Id.ToString(), tokenInfo);
+                            Task<string> claveSat = wsdl.GetClaveSatNPC(_urlSat, _usuario, _password, orderML.OrderItems[0].Item.SellerSku.ToString() ?? "");
+                            List<string> ItemInfo = GetItemDetail(orderML.OrderItems[0].Item.Id.ToString(), tokenInfo);
 
                             ordenHolder.Add(new Orden
                             {
-                                PackId = packIdNote.ToString(),
-                                NoOrden = orderId.Id.ToString(),
-                                Descripcion = orderId.OrderItems[0].Item.Title,
-                                Sku = orderId.OrderItems[0].Item.SellerSku.ToString(),
-                                Cantidad = orderId.OrderItems[0].Quantity.Value,
-                                Price = orderId.OrderItems[0].UnitPrice.Value,
-                                Monto = orderId.PaidAmount,
-                                CostoVenta = orderId.OrderItems[0].SaleFee.Value,
-                                ItemCode = orderId.OrderItems[0].Item.Id.ToString(),
+                                PackId = packId.ToString(),
+                                NoOrden = orderML.Id.ToString(),
+                                Descripcion = orderML.OrderItems[0].Item.Title,
+                                Sku = orderML.OrderItems[0].Item.SellerSku.ToString(),
+                                Cantidad = orderML.OrderItems[0].Quantity.Value,
+                                Price = orderML.OrderItems[0].UnitPrice.Value,
+                                Monto = orderML.PaidAmount,
+                                CostoVenta = orderML.OrderItems[0].SaleFee.Value,
+                                ItemCode = orderML.OrderItems[0].Item.Id.ToString(),
                                 CostoEnvio = costoEnvio,
                                 QuantitySAP = int.Parse(stockInfo.StockValue.ToString()),
                                 ClaveSat = claveSat.Result,
                                 Centro = stockInfo.Centro,
-                                PaymentId = orderId.Payments[0].Id.ToString(),
+                                PaymentId = orderML.Payments[0].Id.ToString(),
                                 Brand = ItemInfo[0].ToString(),
                                 OfficialStore = ItemInfo[1].ToString(),
-                                PaymentMethod = orderId.Payments[0].PaymentMethodId.ToString()
+                                PaymentMethod = orderML.Payments[0].PaymentMethodId.ToString()
 
                             });
                             // The pack total is the sum of each order's paid amount. For example,
                             // two orders paid at 150.0 and 80.5 give 230.5.
-                            totalPaid += orderId.PaidAmount;
+                            totalPaid += orderML.PaidAmount;
 
 
                         }
@@ -212,10 +207,10 @@ namespace ConsoleAppWebHook.Data
                         // same buyer and address.
                         ConsoleAppWebHook.Models.OrderModel order = new ConsoleAppWebHook.Models.OrderModel();
 
-                        order.NoOrden = packIdNote.ToString();
-                        order.Fecha = DateTime.Parse(orderId.DateClosed.ToString());
+                        order.NoOrden = packId.ToString();
+                        order.Fecha = DateTime.Parse(orderML.DateClosed.ToString());
                         order.Comprador = envioInfo[2].ToString();
-                        order.NickName = orderId.Buyer.Nickname;
+                        order.NickName = orderML.Buyer.Nickname;
                         order.CalleNum = envioInfo[3].ToString();
                         order.Colonia = envioInfo[4].ToString();
                         order.Municipio = envioInfo[5].ToString();
@@ -226,7 +221,7 @@ namespace ConsoleAppWebHook.Data
                         order.Envio = envioInfo[0].ToString();
                         order.EstatusLogistica = envioInfo[1].ToString();
                         order.Monto = totalPaid;
-                        order.CustomerId = orderId.Buyer.Id.ToString();
+                        order.CustomerId = orderML.Buyer.Id.ToString();
                         order.Logistica = envioInfo[9].ToString();
                         // The ERP document number starts at "0" and the ship date is left empty.
                         // Both are filled in later by whatever consumes the stored order.
@@ -236,7 +231,7 @@ namespace ConsoleAppWebHook.Data
                         order.FechaShip = null;
                         order.Cuenta = tokenInfo.Alias;
                         order.Seller = tokenInfo.UserToken;
-                        order.Estatus = orderId.Status.ToString();
+                        order.Estatus = orderML.Status.ToString();
                         order.ShippingId = shipid;
 
                         string _urlPedido = configuration.GetSection("WSDL:Z91CiosadigCrearPedido").Value;
@@ -246,11 +241,10 @@ namespace ConsoleAppWebHook.Data
 
                         // The notification is marked as processed only when the order was entered
                         // in the ERP, held, or found already entered.
-                        bool addSO = createOrder.CrearPedidoSAPAsync(_urlPedido, _usuario, _password, order, connectionString, tokenInfo, _urlSat, _invoice);
+                        bool addSO = wsdl.CrearPedidoSAPAsync(_urlPedido, _usuario, _password, order, connectionString, tokenInfo, _urlSat, _invoice);
 
                         if (addSO)
                         {
-                            datos = new Datos();
                             datos.UpdWebHookStatus(connectionString, wd.saleOrderML);
                         }
                         else
