@@ -56,7 +56,7 @@ namespace ConsoleAppWebHook.Data
 
                     // The same request object, carrying the seller's bearer token, is reused for
                     // every later call on this notification.
-                    var client = new RestClient("https://api.mercadolibre.com/" + wd.saleOrderML, null, null, null);
+                    var client = new RestClient("https://api.mercadolibre.com/" + wd.saleOrderML);
                     var request = new RestRequest();
                     MLTokenData TokenData = new MLTokenData();
                     ConsoleAppWebHook.Models.Token tokenInfo = TokenData.GetMLToken(connectionString, wd.sellerML);
@@ -84,7 +84,7 @@ namespace ConsoleAppWebHook.Data
                     if ((packId.ToString() != datos.GetPackId(connectionString, packId.ToString())))
                     {
 
-                        var client2 = new RestClient($"https://api.mercadolibre.com/packs/{packId}", null, null, null);
+                        var client2 = new RestClient($"https://api.mercadolibre.com/packs/{packId}");
                         response = client2.ExecuteGet(request);
                         JsonNode packInfo = JsonSerializer.Deserialize<JsonNode>(response.Content);
                         JsonNode status = packInfo["status"];
@@ -117,7 +117,7 @@ namespace ConsoleAppWebHook.Data
                         if (shipping != null)
                         {
 
-                            var client3 = new RestClient("https://api.mercadolibre.com/shipments/" + shipid + "/costs", null, null, null);
+                            var client3 = new RestClient("https://api.mercadolibre.com/shipments/" + shipid + "/costs");
                             response = client3.ExecuteGet(request);
                             ConsoleAppWebHook.Models.PackCost costHolder = JsonSerializer.Deserialize<ConsoleAppWebHook.Models.PackCost>(response.Content);
                             foreach (ConsoleAppWebHook.Models.Sender sender in costHolder.senders)
@@ -144,7 +144,7 @@ namespace ConsoleAppWebHook.Data
                         // Additional items in the same order are not sent to the ERP.
                         foreach (ConsoleAppWebHook.Models.OrderPack op in listOrders)
                         {
-                            client2 = new RestClient($"https://api.mercadolibre.com/orders/{op.id}", null, null, null);
+                            client2 = new RestClient($"https://api.mercadolibre.com/orders/{op.id}");
                             response = client2.ExecuteGet(request);
                             orderML = JsonSerializer.Deserialize<ConsoleAppWebHook.Models.OrdersML>(response.Content);
 
@@ -278,9 +278,8 @@ namespace ConsoleAppWebHook.Data
         /// </summary>
         public async Task<List<string>> getOrderShipmentAsync(string OrderNum, string PackId, string _token, IConfiguration configuration)
         {
-            ConsoleAppWebHook.Models.ShipmentsML shipInfo = new ConsoleAppWebHook.Models.ShipmentsML();
             List<string> listEnvio = new List<string>();
-            var client = new RestClient("https://api.mercadolibre.com/orders/" + OrderNum + "/shipments", null, null, null);
+            var client = new RestClient("https://api.mercadolibre.com/orders/" + OrderNum + "/shipments");
             var request = new RestRequest();
             try
             {
@@ -304,7 +303,7 @@ namespace ConsoleAppWebHook.Data
                     listEnvio.Add("-");
                     return listEnvio;
                 }
-                shipInfo = JsonSerializer.Deserialize<ConsoleAppWebHook.Models.ShipmentsML>(response.Content);
+                ConsoleAppWebHook.Models.ShipmentsML shipInfo = JsonSerializer.Deserialize<ConsoleAppWebHook.Models.ShipmentsML>(response.Content);
                 listEnvio.Add(shipInfo.Mode);
                 listEnvio.Add(shipInfo.Status);
                 listEnvio.Add(shipInfo.ReceiverAddress?.ReceiverName ?? "-");
@@ -314,7 +313,7 @@ namespace ConsoleAppWebHook.Data
                 listEnvio.Add(shipInfo.ReceiverAddress?.ZipCode ?? "-");
                 listEnvio.Add(shipInfo.ReceiverAddress?.State?.Name ?? "-");
                 listEnvio.Add(shipInfo.ReceiverAddress?.Country?.Name ?? "-");
-                listEnvio.Add(shipInfo.LogisticType == null ? "-" : shipInfo.LogisticType.ToString());
+                listEnvio.Add(shipInfo.LogisticType == null ? "-" : shipInfo.LogisticType);
 
                 // Labels are fetched only for seller-handled logistic types. Fulfillment shipments
                 // and shipments with no type get "-" at index 10.
@@ -326,12 +325,12 @@ namespace ConsoleAppWebHook.Data
                     // downloaded at most once. The check is skipped only if the file is deleted.
                     if (!System.IO.File.Exists(_PathGuides + PackId + ".pdf"))
                     {
-                        client = new RestClient($"https://api.mercadolibre.com/shipment_labels?shipment_ids={shipInfo.Id}&response_type=pdf", null, null, null);
+                        client = new RestClient($"https://api.mercadolibre.com/shipment_labels?shipment_ids={shipInfo.Id}&response_type=pdf");
                         request = new RestRequest();
                         request.AddHeader("content-type", "application/json");
                         request.AddHeader("Authorization", "Bearer " + _token);
-                        var responses = client.ExecuteGet(request);
-                        if (responses.IsSuccessStatusCode)
+                        var labelResponse = client.ExecuteGet(request);
+                        if (labelResponse.IsSuccessStatusCode)
                         {
                             // DownloadData repeats the request. The first call only confirms that
                             // the label is available.
@@ -364,7 +363,7 @@ namespace ConsoleAppWebHook.Data
             catch (Exception ex)
             {
 
-                Console.WriteLine(ex.ToString()); ;
+                Console.WriteLine(ex.ToString());
             }
 
 
@@ -384,9 +383,8 @@ namespace ConsoleAppWebHook.Data
             {
                 if (LogisticType != "-")
                 {
-                    ConsoleAppWebHook.Models.CostoVentaML costoVenta = new ConsoleAppWebHook.Models.CostoVentaML();
                     var request = new RestRequest();
-                    var client = new RestClient("https://api.mercadolibre.com/users/" + tokenInfo.UserToken + "/shipping_options/free", null, null, null);
+                    var client = new RestClient("https://api.mercadolibre.com/users/" + tokenInfo.UserToken + "/shipping_options/free");
                     request.AddHeader("Accept", "application/json");
                     request.AddHeader("content-type", "application/json");
                     request.AddHeader("Authorization", "Bearer " + tokenInfo.AccessToken);
@@ -398,8 +396,8 @@ namespace ConsoleAppWebHook.Data
                     request.AddParameter("condition", "new", true);
                     request.AddParameter("logistic_type", LogisticType, true);
                     var response = client.ExecuteGet(request);
-                    costoVenta = JsonSerializer.Deserialize<ConsoleAppWebHook.Models.CostoVentaML>(response.Content);
-                    costoEnvio = costoVenta.Coverage == null ? 0 : double.Parse(costoVenta.Coverage.AllCountry.ListCost.ToString());
+                    ConsoleAppWebHook.Models.CostoVentaML costoVenta = JsonSerializer.Deserialize<ConsoleAppWebHook.Models.CostoVentaML>(response.Content);
+                    costoEnvio = costoVenta.Coverage == null ? 0 : costoVenta.Coverage.AllCountry.ListCost;
                 }
                 return costoEnvio;
             }
@@ -423,7 +421,7 @@ namespace ConsoleAppWebHook.Data
             {
 
                 var request = new RestRequest();
-                var client = new RestClient($"https://api.mercadolibre.com/items?ids={itemId}&attributes=id,official_store_id,attributes.id,attributes.value_name", null, null, null);
+                var client = new RestClient($"https://api.mercadolibre.com/items?ids={itemId}&attributes=id,official_store_id,attributes.id,attributes.value_name");
                 request.AddHeader("Accept", "application/json");
                 request.AddHeader("content-type", "application/json");
                 request.AddHeader("Authorization", "Bearer " + tokenInfo.AccessToken);
@@ -446,7 +444,7 @@ namespace ConsoleAppWebHook.Data
 
                 if (itemDetail[0].Body.OfficialStoreId != null)
                 {
-                    var client2 = new RestClient($"https://api.mercadolibre.com/users/{tokenInfo.UserToken}/brands/{itemDetail[0].Body.OfficialStoreId}", null, null, null);
+                    var client2 = new RestClient($"https://api.mercadolibre.com/users/{tokenInfo.UserToken}/brands/{itemDetail[0].Body.OfficialStoreId}");
                     // Headers are added again to the reused request, so it carries duplicate
                     // header entries.
                     request.AddHeader("Accept", "application/json");
