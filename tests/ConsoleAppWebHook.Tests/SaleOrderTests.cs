@@ -9,7 +9,7 @@ namespace ConsoleAppWebHook.Tests
     {
         static void Run() => typeof(Program).Assembly.EntryPoint!.Invoke(null, [Array.Empty<string>()]);
 
-        static void CrearPedido(Models.OrderModel order) => new DorretixWSDL().CrearPedidoSAPAsync(Hosts.Setting("WSDL:Z91CiosadigCrearPedido"),
+        static void CrearPedido(Models.OrderModel order) => new DorretixWSDL().CrearPedidoSAP(Hosts.Setting("WSDL:Z91CiosadigCrearPedido"),
             Hosts.Setting("WSDL:Creditentials:usuario"), Hosts.Setting("WSDL:Creditentials:pass"), order, Hosts.Connection, Hosts.Seller,
             Hosts.Setting("WSDL:Z92MarketProductos"), Hosts.Setting("Invoice:Token"));
 

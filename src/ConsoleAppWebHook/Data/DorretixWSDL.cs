@@ -22,11 +22,11 @@ namespace ConsoleAppWebHook.Data
         /// "0" and staff are mailed. Returns false when the ERP gives no order number or the held
         /// order could not be stored, so the notification stays pending; true otherwise.
         /// </summary>
-        public bool CrearPedidoSAPAsync(string url, string user, string password, OrderModel orderModel, string connectionStr, Token tokenInfo, string urlSat, string tokenInv)
+        public bool CrearPedidoSAP(string url, string user, string password, OrderModel orderModel, string connectionStr, Token tokenInfo, string urlSat, string tokenInv)
         {
             Datos db = new Datos();
 
-            int sw = 0;
+            int shortStock = 0;
             var exist = db.GetExistSAPNumber(connectionStr, orderModel.NoOrden);
 
             List<string> listNpc = new List<string>();
@@ -40,7 +40,7 @@ namespace ConsoleAppWebHook.Data
                 // that SKU for the mail.
                 if (ord.Cantidad > ord.QuantitySAP)
                 {
-                    sw = 1;
+                    shortStock = 1;
 
                     listNpc.Add(ord.Sku.ToString());
                 }
@@ -51,7 +51,7 @@ namespace ConsoleAppWebHook.Data
             // This branch and the one below are mutually exclusive, so each order takes one path
             // only. A split across centros with full stock still goes here, and then mails an
             // empty SKU list.
-            if (sw == 1 || lstCentro.Count > 1)
+            if (shortStock == 1 || lstCentro.Count > 1)
             {
                 if(!exist)
                 {
@@ -64,7 +64,7 @@ namespace ConsoleAppWebHook.Data
 
             }
 
-            if (!exist && sw == 0 && lstCentro.Count == 1)
+            if (!exist && shortStock == 0 && lstCentro.Count == 1)
             {
                 string customer = string.Empty;
                 string id = string.Empty;
@@ -92,7 +92,7 @@ namespace ConsoleAppWebHook.Data
 
                 //builiding of xml attachment
 
-                var datos = "";
+                var xmlItems = "";
 
                 string xmlSend = @"<?xml version=""1.0"" encoding=""utf-8""?>
             <soap:Envelope xmlns:soap=""http://schemas.xmlsoap.org/soap/envelope/"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:s=""http://www.w3.org/2001/XMLSchema"" xmlns:tns=""http://tempuri.org/"">
@@ -123,7 +123,7 @@ namespace ConsoleAppWebHook.Data
 
                 foreach (var ord in orderModel.ItemsDetail)
                 {
-                    datos +=
+                    xmlItems +=
                         @"<item>
                     <NumeroParte>" + XmlText(ord.Sku) + @"</NumeroParte>
                     <Cantidad>" + ord.Cantidad + @"</Cantidad>
@@ -148,7 +148,7 @@ namespace ConsoleAppWebHook.Data
                 }
 
 
-                string xmlSend2 = @"</ItPosiciones>
+                string xmlEnd = @"</ItPosiciones>
             <IvComentarios xmlns=""""></IvComentarios>
             </Z91CiosadigCrearPedido>
             </soap:Body>
@@ -156,7 +156,7 @@ namespace ConsoleAppWebHook.Data
 
                 // The header, the item list and the closing tags must be joined in this order to
                 // form one well-formed envelope.
-                xmlSend += datos + xmlSend2;
+                xmlSend += xmlItems + xmlEnd;
 
 
                 //involking Zclass
@@ -203,13 +203,13 @@ namespace ConsoleAppWebHook.Data
 
                 //getting CFDI
                 var factura = new Factura();
-                var mssage = new CustomerMessage();
+                var message = new CustomerMessage();
                 // .Result blocks until the invoice call completes. Its result feeds both the buyer
                 // message and the stored link.
                 var resultInv = factura.GetReciboInvoice(urlSat, user, password, tokenInv, orderModel.ItemsDetail, connectionStr);
 
                 //sendMail
-                mssage.sendMessageCustomer(orderModel.NoOrden, resultInv.Result, tokenInfo);
+                message.sendMessageCustomer(orderModel.NoOrden, resultInv.Result, tokenInfo);
 
                 //updating db with factura link
 
@@ -387,7 +387,7 @@ namespace ConsoleAppWebHook.Data
 
                         foreach (XElement element in xDocument.Descendants(ns + "Centro"))
                         {          
-                            objStock.Centro = element.Value.ToString();
+                            objStock.Centro = element.Value;
                         }
                     }
                 }

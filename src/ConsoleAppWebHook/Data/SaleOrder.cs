@@ -241,7 +241,7 @@ namespace ConsoleAppWebHook.Data
 
                         // The notification is marked as processed only when the order was entered
                         // in the ERP, held, or found already entered.
-                        bool addSO = wsdl.CrearPedidoSAPAsync(_urlPedido, _usuario, _password, order, connectionString, tokenInfo, _urlSat, _invoice);
+                        bool addSO = wsdl.CrearPedidoSAP(_urlPedido, _usuario, _password, order, connectionString, tokenInfo, _urlSat, _invoice);
 
                         if (addSO)
                         {
