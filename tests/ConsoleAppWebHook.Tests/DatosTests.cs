@@ -45,7 +45,7 @@ namespace ConsoleAppWebHook.Tests
             Assert.Throws<InvalidOperationException>(() => tokens.GetMLToken(Hosts.Connection, "123456789"));
             Assert.Equal(again.AccessToken, stored["AccessToken"]!.ToString());
 
-            tokens.SetAppsettings(Hosts.Connection, "APP_USR-fresh", "TG-refresh-123456789", "123456789");
+            tokens.SaveToken(Hosts.Connection, "APP_USR-fresh", "TG-refresh-123456789", "123456789");
             var kept = tokens.GetMLToken(Hosts.Connection, "123456789");
             Assert.Equal("APP_USR-fresh", kept.AccessToken);
             Assert.True(DateTime.Now - kept.TokenTime < TimeSpan.FromMinutes(1));

@@ -109,7 +109,7 @@ namespace ConsoleAppWebHook.Data
         /// <summary>
         /// Writes a new access token, its refresh token and its issue time for a seller. tokenTime
         /// arrives as text and is parsed with the current culture, so it must be in a format
-        /// DateTime.Parse accepts. SetAppsettings passes DateTime.Now.ToString(), which parses back
+        /// DateTime.Parse accepts. SaveToken passes DateTime.Now.ToString(), which parses back
         /// under the same culture. A parse failure is caught with any other error, and the method
         /// returns false.
         /// </summary>

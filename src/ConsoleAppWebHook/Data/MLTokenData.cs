@@ -1,7 +1,7 @@
 /*
  * Supplies a seller's marketplace access token and refreshes it through the OAuth token endpoint
  * when the stored one is six hours old or more. GetMLToken reads the stored token through Datos,
- * GetToken performs the refresh_token grant, and SetAppsettings writes a token pair and the
+ * GetToken performs the refresh_token grant, and SaveToken writes a token pair and the
  * current time back through UpdDatosToken.
  */
 using System.Text.Json;
@@ -20,15 +20,13 @@ namespace ConsoleAppWebHook.Data
         /// Compares the current local time with the stored TokenTime. For example, a token stored
         /// at 08:00 is returned unchanged at 13:59 and refreshed at 14:00. On refresh, AccessToken
         /// is replaced and the new token pair is stored with the current time through
-        /// SetAppsettings; a refresh that gives no access token throws.
+        /// SaveToken; a refresh that gives no access token throws.
         /// </summary>
         public Token GetMLToken(string _conexionSQL, string seller)
         {
-            Datos Datos = new Datos();
-            Token tokenInfo = Datos.GetDatosToken(_conexionSQL, seller);
+            Datos datos = new Datos();
+            Token tokenInfo = datos.GetDatosToken(_conexionSQL, seller);
             MlToken mlToken = null;
-            string token = tokenInfo.AccessToken;
-            DateTime tokentime = tokenInfo.TokenTime;
             // Sending TokenTime through ToString and Parse drops fractional seconds, which can
             // move the six-hour boundary by less than a second.
             TimeSpan dateDif = DateTime.Now - DateTime.Parse(tokenInfo.TokenTime.ToString());
@@ -39,11 +37,11 @@ namespace ConsoleAppWebHook.Data
                 string client_secret = "YOUR_CLIENT_SECRET";
                 string refresh_token = tokenInfo.RefreshToken;
 
-                mlToken = new MLTokenData().GetToken(grant_type, client_id, client_secret, refresh_token);
+                mlToken = GetToken(grant_type, client_id, client_secret, refresh_token);
                 if (mlToken?.access_token == null)
                     throw new InvalidOperationException("The token of seller " + seller + " could not be refreshed.");
                 tokenInfo.AccessToken = mlToken.access_token;
-                SetAppsettings(_conexionSQL, mlToken.access_token, mlToken.refresh_token, seller);
+                SaveToken(_conexionSQL, mlToken.access_token, mlToken.refresh_token, seller);
             }
 
             return tokenInfo;
@@ -54,10 +52,10 @@ namespace ConsoleAppWebHook.Data
         /// Stamps the token with the current local time, so GetMLToken's six-hour countdown
         /// restarts from this call. It returns false when the database did not take it.
         /// </summary>
-        public Boolean SetAppsettings(string _conexionSQL, string token, string refresh_token, string cuenta)
+        public Boolean SaveToken(string _conexionSQL, string token, string refresh_token, string cuenta)
         {
-            Datos Datos = new Datos();
-            return Datos.UpdDatosToken(_conexionSQL, cuenta, DateTime.Now.ToString(), token, refresh_token);
+            Datos datos = new Datos();
+            return datos.UpdDatosToken(_conexionSQL, cuenta, DateTime.Now.ToString(), token, refresh_token);
         }
 
         /// <summary>
@@ -67,7 +65,7 @@ namespace ConsoleAppWebHook.Data
         /// </summary>
         public MlToken GetToken(string grant_type, string client_id, string client_secret, string refresh_token)
         {
-            MlToken tk = new MlToken();
+            MlToken tk;
 
             try
             {
