@@ -22,25 +22,23 @@ namespace ConsoleAppWebHook.Data
 
             try
             {
-                CostoVentaML costoVnt = new CostoVentaML();
-
-                RestRequest costoReq = new RestRequest();
+                RestRequest request = new RestRequest();
 
                 // The sale order number is a path segment, so each call targets exactly one pack.
-                var clientml = new RestClient("https://api.mercadolibre.com/messages/action_guide/packs/" + saleOrder + "/option");
+                var client = new RestClient("https://api.mercadolibre.com/messages/action_guide/packs/" + saleOrder + "/option");
 
-                costoReq.AddHeader("Accept", "application/json");
-                costoReq.AddHeader("content-type", "application/json");
+                request.AddHeader("Accept", "application/json");
+                request.AddHeader("content-type", "application/json");
                 // The caller must pass a token whose AccessToken is current, because this method
                 // does not refresh it.
-                costoReq.AddHeader("Authorization", "Bearer " + tokenInfo.AccessToken);
+                request.AddHeader("Authorization", "Bearer " + tokenInfo.AccessToken);
                 dynamic body = new JObject();
                 body.option_id = "SEND_INVOICE_LINK";
                 body.text = "¡En DORRETIX AUTOPARTES agradecemos tu preferencia! IMPORTANTE: En caso de cualquier inconveniente contáctanos por este medio, para brindarte la mejor solución. Si requieres factura, solicítala dentro del mismo mes de tu compra en el siguiente enlace: " + selfInv;
 
                 string jsonBody = body.ToString();
-                costoReq.AddJsonBody(jsonBody);
-                clientml.ExecutePost(costoReq);
+                request.AddJsonBody(jsonBody);
+                client.ExecutePost(request);
 
             }
             catch (Exception ex)
