@@ -24,14 +24,11 @@ namespace ConsoleAppWebHook.Data
 
             try
             {
-                List<Orden> facturaList = new List<Orden>();
-
                 Recibo rcb = new Recibo();
                 rcb.PaymentForm = "06";
-                rcb.ExternaId = ordr[0].PackId;
+                rcb.ExternalId = ordr[0].PackId;
 
                 ItemRecibo it = new ItemRecibo();
-                Product pt = new Product();
 
                 List<ItemRecibo> listRcb = new List<ItemRecibo>();
 
@@ -42,8 +39,8 @@ namespace ConsoleAppWebHook.Data
                     // The product key is looked up once per line, so a three-line order makes
                     // three lookups before any receipt request is sent.
                     var claveSatRes = wsdlClaveSat.GetClaveSatNPC(urlSat, user, password, item.Sku.ToString());
-                    // Cantidad is turned into text and parsed back as an int. A non-integer value
-                    // such as 1.5 would fail to parse and abort the whole receipt.
+                    // Cantidad is turned into text and parsed back as an int. A quantity above
+                    // int.MaxValue would fail to parse and abort the whole receipt.
                     it.Quantity = int.Parse(item.Cantidad.ToString());
 
                     it.Product = new Product()

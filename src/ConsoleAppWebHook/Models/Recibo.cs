@@ -11,7 +11,7 @@ namespace ConsoleAppWebHook.Models
         public string PaymentForm { get; set; }
 
         [JsonPropertyName("external_id")]
-        public string ExternaId { get; set; }
+        public string ExternalId { get; set; }
 
         [JsonPropertyName("items")]
         public List<ItemRecibo> Items { get; set; }
