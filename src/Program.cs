@@ -16,32 +16,31 @@ class Program
         // Value is null when the key is missing, and that null is passed on unchanged.
         string _connectionString = configuration.GetSection("ConnectionString:WebAppDorretixContextConnection").Value;
 
-        var ClienteSAP = configuration.GetSection("ClienteSAP:Datos").GetChildren();
+        var clientesSAP = configuration.GetSection("ClienteSAP:Datos").GetChildren();
 
 
-        List<List<string>> sLstBDs = new List<List<string>>(); 
+        List<List<string>> listClientSAP = new List<List<string>>();
         
         // Each child of ClienteSAP:Datos adds its own child values in configuration order.
-        foreach (var clientSAP in ClienteSAP)
+        foreach (var clientSAP in clientesSAP)
         {
-            List<string> sBD = new List<string>();
-            foreach (var smSAP in clientSAP.GetChildren())
+            List<string> clientValues = new List<string>();
+            foreach (var value in clientSAP.GetChildren())
             {
-                sBD.Add(smSAP.Value);
+                clientValues.Add(value.Value);
             }
-            sLstBDs.Add(sBD);
+            listClientSAP.Add(clientValues);
         }
 
 
         Datos datos = new Datos();
-        List<WebHook>? lstSO = new List<WebHook>();
-        lstSO = datos.GetSOWebhook(_connectionString);
+        List<WebHook>? lstSO = datos.GetSOWebhook(_connectionString);
 
         // Sale orders are created only when the lookup returns a list.
         if (lstSO != null)
         {
-            SaleOrder lsOrder = new SaleOrder();
-            lsOrder.AddSaleOrderML(lstSO, _connectionString, configuration, sLstBDs);
+            SaleOrder saleOrder = new SaleOrder();
+            saleOrder.AddSaleOrderML(lstSO, _connectionString, configuration, listClientSAP);
         }
     }
 }
