@@ -23,7 +23,7 @@ namespace ConsoleAppWebHook.Data
         /// </summary>
         public List<WebHook> GetSOWebhook(string connectionStr)
         {
-            List<WebHook> GetSOWebhook = new List<WebHook>();
+            List<WebHook> webHooks = new List<WebHook>();
             using (SqlConnection conn = new SqlConnection(connectionStr))
             {
                 using (SqlCommand cmd = new SqlCommand("SP_MKP_SELECT_SOWEBHOOK", conn))
@@ -43,7 +43,7 @@ namespace ConsoleAppWebHook.Data
                                     saleOrderML = dr.GetString(0),
                                     sellerML = dr.GetString(1)
                                 };
-                                GetSOWebhook.Add(nOrder);
+                                webHooks.Add(nOrder);
                             }
                         }
 
@@ -58,7 +58,7 @@ namespace ConsoleAppWebHook.Data
                 }
                 conn.Close();
             }
-            return (GetSOWebhook);
+            return (webHooks);
         }
 
 
