@@ -81,7 +81,7 @@ namespace ConsoleAppWebHook.Data
 
                     // A pack already stored in the database is skipped, so orders from the same
                     // pack arriving as separate notifications produce only one ERP order.
-                    if ((packId.ToString() != datos.GetPackId(connectionString, packId.ToString())))
+                    if (packId.ToString() != datos.GetPackId(connectionString, packId.ToString()))
                     {
 
                         var client2 = new RestClient($"https://api.mercadolibre.com/packs/{packId}");
@@ -286,7 +286,7 @@ namespace ConsoleAppWebHook.Data
                 request.AddHeader("content-type", "application/json");
                 request.AddHeader("Authorization", "Bearer " + _token);
                 var response = await client.ExecuteGetAsync(request);
-                if (response.StatusCode.ToString() != "OK")
+                if (response.StatusCode != HttpStatusCode.OK)
                 {
 
                     listEnvio.Add("custom");
