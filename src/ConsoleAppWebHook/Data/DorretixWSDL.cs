@@ -46,12 +46,12 @@ namespace ConsoleAppWebHook.Data
                 }
             }
 
-            var lstCentro = listCentro.Distinct().ToList();
+            var centros = listCentro.Distinct().ToList();
 
             // This branch and the one below are mutually exclusive, so each order takes one path
             // only. A split across centros with full stock still goes here, and then mails an
             // empty SKU list.
-            if (shortStock == 1 || lstCentro.Count > 1)
+            if (shortStock == 1 || centros.Count > 1)
             {
                 if(!exist)
                 {
@@ -64,7 +64,7 @@ namespace ConsoleAppWebHook.Data
 
             }
 
-            if (!exist && shortStock == 0 && lstCentro.Count == 1)
+            if (!exist && shortStock == 0 && centros.Count == 1)
             {
                 string customer = string.Empty;
                 string id = string.Empty;
@@ -78,12 +78,12 @@ namespace ConsoleAppWebHook.Data
                 }
                 else
                 {
-                    if (lstCentro.Contains("2000"))
+                    if (centros.Contains("2000"))
                     {
                         customer = "0040000245";
                         id = "0002003325";
                     }
-                    if (lstCentro.Contains("2230"))
+                    if (centros.Contains("2230"))
                     {
                         customer = "0040000245";
                         id = "0002004577";
@@ -208,7 +208,7 @@ namespace ConsoleAppWebHook.Data
                 // message and the stored link.
                 var resultInv = factura.GetReciboInvoice(urlSat, user, password, tokenInv, orderModel.ItemsDetail, connectionStr);
 
-                //sendMail
+                //send the link to the buyer
                 message.sendMessageCustomer(orderModel.NoOrden, resultInv.Result, tokenInfo);
 
                 //updating db with factura link
